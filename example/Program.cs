@@ -1,7 +1,7 @@
 // The example host. BepInEx's part: loads Rrambaduli.dll from the plug-in folder (--plugins, by default
 // BepInEx/plugins, where the build puts it) and adds each [BepInPlugin] class, with its config in --config (by default
-// BepInEx/config). The game's part: the scene, the enemy director, then one command a line from the scenario file named
-// on the command line, else from standard input (see README).
+// BepInEx/config). The game's part: the scene and the enemy director (--remove NAME leaves a vanilla enemy out), then
+// one command a line from the scenario file named on the command line, else from standard input (see README).
 using System.Globalization;
 using System.Reflection;
 using BepInEx;
@@ -19,9 +19,12 @@ foreach (var type in plugin.GetTypes().Where(t => t.GetCustomAttribute<BepInPlug
     new GameObject(type.Name).AddComponent(type);
 
 var director = GameScene.Load();
-var pools = new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 };
+List<EnemySetup>[] Pools() => [director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3];
+// --remove NAME takes a vanilla enemy out of the pools before the director wakes.
+foreach (var pool in Pools()) pool.RemoveAll(s => s.name == Option("--remove", null));
 director.gameObject.SetActive(true);
 PlayerLoop.Step(1f / 60f);
+var pools = Pools();
 for (var i = 0; i < 3; i++)
     Console.WriteLine($"Tier {i + 1}: {string.Join(", ", pools[i].Select(s => $"{s.name} ({s.rarityPreset.name})"))}");
 

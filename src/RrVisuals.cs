@@ -78,7 +78,7 @@ namespace Rrambaduli
 
         /// <summary>
         /// How far the head shoots out: from BiteNeckSound to BiteSnapSound, held to BiteHitEnd, back by BiteLength. Fully
-        /// out, the mouth reaches a target at BiteRange.
+        /// out, the mouth reaches the target, at most BiteRange ahead of the body.
         /// </summary>
         private float Reach(int side)
         {
@@ -88,7 +88,10 @@ namespace Rrambaduli
                 ? Mathf.InverseLerp(RrAI.BiteNeckSound, RrAI.BiteSnapSound, t)
                 : 1f - Mathf.InverseLerp(RrAI.BiteHitEnd, RrAI.BiteLength, t);
             float rest = headRest[side].z + mouths[side].localPosition.z;
-            return amount * Mathf.Max(0f, RrPlugin.BiteRange.Value - rest);
+            float target = ai.playerTarget
+                ? Vector3.Dot(ai.playerTarget.transform.position - followTarget.position, followTarget.forward)
+                : RrPlugin.BiteRange.Value;
+            return amount * Mathf.Max(0f, Mathf.Min(target, RrPlugin.BiteRange.Value) - rest);
         }
 
         /// <summary>Follows the body and places the heads.</summary>

@@ -166,7 +166,10 @@ public class EnemyNavMeshAgent : MonoBehaviour
         if (destination is not { } d || stopTimer > 0f) return;
         var to = d - transform.position;
         to.y = 0f;
-        var step = Mathf.Min((overrideTimer > 0f ? overrideSpeed : agent.speed) * Time.deltaTime, to.magnitude);
+        // It stops a radius short, where its body would meet a player standing there. There is no path-finding: a box
+        // taller than a step stops it just before its centre gets there.
+        var step = Mathf.Max(0f, Mathf.Min((overrideTimer > 0f ? overrideSpeed : agent.speed) * Time.deltaTime, to.magnitude - agent.radius));
+        if (Physics.Raycast(transform.position + Vector3.up * 0.5f, to, step + 0.3f, LayerMask.GetMask("Default"))) return;
         transform.position += to.normalized * step;
         AgentVelocity = to.normalized * step / Time.deltaTime;
     }
