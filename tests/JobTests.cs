@@ -108,7 +108,8 @@ public class JobTests
     [Fact]
     public void Multiplayer_TheClientsCopyFollowsTheHost()
     {
-        var output = Run("client\n" + AliceInSight + "wait 4.6\nstatus\n");
+        // Alice steps aside during the charge, so the aim that the client shows is the host's.
+        var output = Run("client\n" + AliceInSight + "wait 3.6\nplayer Alice 2 0 10\nwait 1\nstatus\n");
         var aim = System.Text.RegularExpressions.Regex.Match(output, "host: LaserFire at .*?, (aim .*?),").Groups[1].Value;
         Assert.Contains($"client: LaserFire at (0.00, 1.10, 0.00), {aim}", output);
         output.InOrder("\\[client\\] \\[Sound\\] rr_vo_notice", "\\[client\\] \\[Sound\\] rr_laser_charge", "\\[client\\] \\[Sound\\] rr_laser_hit");
