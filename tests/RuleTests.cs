@@ -38,8 +38,9 @@ public class RuleTests
     public void AVoiceGroupWithNoClipsPlaysNothing()
     {
         var bundle = string.Join('\n', File.ReadLines(Path.Combine(Plugins, "rrambaduli")).Where(l => !l.Contains("rr_vo_notice")));
-        var output = Run(Level + "player Alice 0 0 10\nspawn 0 0 0\nwait 3\n", plugins: PluginsWith(bundle));
-        output.InOrder("Idle -> Notice", "Notice -> Chase");
+        var output = Run(Level + "player Alice 0 0 10\nspawn 0 0 0\nwait 1.5\nhit 10\nwait 1.5\n", plugins: PluginsWith(bundle));
+        // Nor does it start the voice cooldown: the hurt line right after still plays.
+        output.InOrder("Idle -> Notice", "> hit 10", "rr_vo_hurt", "Notice -> Chase");
         Assert.DoesNotContain("rr_vo_notice", output);
     }
 }
