@@ -79,8 +79,6 @@ namespace UnityEngine
             GameObject.all.RemoveAll(x => x.destroyed);
         }
 
-        public static void Destroy(Object o) => DestroyImmediate(o);
-
         // There is one scene here, never unloaded.
         public static void DontDestroyOnLoad(Object o) { }
 
@@ -310,7 +308,6 @@ namespace UnityEngine
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
         {
@@ -396,15 +393,13 @@ namespace UnityEngine
         public static float Min(float a, float b) => MathF.Min(a, b);
         public static float Clamp(float v, float min, float max) => MathF.Min(max, MathF.Max(min, v));
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float InverseLerp(float a, float b, float v) => a == b ? 0f : Clamp01((v - a) / (b - a));
     }
 
     /// <summary>Seeded, so that a run repeats.</summary>
     public static class Random
     {
-        private static System.Random random = new(1);
-        public static void InitState(int seed) => random = new System.Random(seed);
+        private static readonly System.Random random = new(1);
         public static float value => (float)random.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * value;
         public static int Range(int min, int max) => max > min ? random.Next(min, max) : min;
