@@ -54,8 +54,9 @@ foreach (var line in scenario != null ? File.ReadLines(scenario) : ReadInput())
                 LevelGenerator.Instance.LevelPathPoints.Add(point);
                 break;
             case "player":
+                var place = At(w, 2);
                 if (!players.TryGetValue(w[1], out var avatar)) players[w[1]] = avatar = GameScene.Player(w[1], 1000 + players.Count);
-                avatar.transform.position = At(w, 2);
+                avatar.transform.position = place;
                 break;
             case "client":
                 PhotonNetwork.PlayerCount = 2;
