@@ -252,8 +252,8 @@ namespace Rrambaduli
                 enemy.NavMeshAgent.ResetPath();
                 enemy.NavMeshAgent.Warp(enemy.Rigidbody.transform.position);
 
-                LevelPoint lv = SemiFunc.LevelPointGet(base.transform.position, 5f, 15f)
-                                ?? SemiFunc.LevelPointGet(base.transform.position, 0f, 999f);
+                LevelPoint lv = SemiFunc.LevelPointGet(transform.position, 5f, 15f)
+                                ?? SemiFunc.LevelPointGet(transform.position, 0f, 999f);
                 // If no level point or navmesh sample is found, the destination stays here and
                 // Roam ends on the next frame, since the distance is under 1.
                 agentDestination = transform.position;
@@ -274,7 +274,7 @@ namespace Rrambaduli
             if (enemy.Rigidbody.notMovingTimer > 2f)
                 stateTimer -= Time.deltaTime;
 
-            if (stateTimer <= 0f || Vector3.Distance(base.transform.position, agentDestination) < 1f)
+            if (stateTimer <= 0f || Vector3.Distance(transform.position, agentDestination) < 1f)
                 UpdateState(State.Idle);
 
             if (SemiFunc.EnemyForceLeave(enemy))
@@ -551,8 +551,8 @@ namespace Rrambaduli
             if (stateImpulse)
             {
                 stateImpulse = false;
-                LevelPoint lv = SemiFunc.LevelPointGetPlayerDistance(base.transform.position, 30f, 60f, false)
-                                ?? SemiFunc.LevelPointGetFurthestFromPlayer(base.transform.position, 5f);
+                LevelPoint lv = SemiFunc.LevelPointGetPlayerDistance(transform.position, 30f, 60f, false)
+                                ?? SemiFunc.LevelPointGetFurthestFromPlayer(transform.position, 5f);
                 // Without a level point, the spawned timer is set to 0.
                 if (lv)
                     agentDestination = lv.transform.position;
@@ -568,7 +568,7 @@ namespace Rrambaduli
             if (enemy.Rigidbody.notMovingTimer > 2f)
                 stateTimer -= Time.deltaTime;
 
-            if (stateTimer <= 0f || Vector3.Distance(base.transform.position, agentDestination) < 1f)
+            if (stateTimer <= 0f || Vector3.Distance(transform.position, agentDestination) < 1f)
                 UpdateState(State.Idle);
         }
 
@@ -649,12 +649,12 @@ namespace Rrambaduli
             // The spawn sound plays on every peer, but only the host changes state.
             if (IsHost && SemiFunc.EnemySpawn(enemy))
                 UpdateState(State.Spawn);
-            spawnSound?.Play(base.transform.position);
+            spawnSound?.Play(transform.position);
         }
 
         public void OnDespawn()
         {
-            despawnSound?.Play(base.transform.position);
+            despawnSound?.Play(transform.position);
             if (IsHost) playerTarget = null;
         }
 
@@ -728,8 +728,8 @@ namespace Rrambaduli
 
         public void OnDeath()
         {
-            GameDirector.instance.CameraShake.ShakeDistance(6f, 3f, 12f, base.transform.position, 0.5f);
-            GameDirector.instance.CameraImpact.ShakeDistance(6f, 3f, 12f, base.transform.position, 0.12f);
+            GameDirector.instance.CameraShake.ShakeDistance(6f, 3f, 12f, transform.position, 0.5f);
+            GameDirector.instance.CameraImpact.ShakeDistance(6f, 3f, 12f, transform.position, 0.12f);
             if (particleImpact) particleImpact.Play();
             if (particleBits) particleBits.Play();
             if (particleDirectionalBits)
@@ -738,7 +738,7 @@ namespace Rrambaduli
                 particleDirectionalBits.transform.rotation = Quaternion.LookRotation(-enemy.Health.hurtDirection.normalized);
                 particleDirectionalBits.Play();
             }
-            deathSound?.Play(base.transform.position);
+            deathSound?.Play(transform.position);
             visuals.PlayDeathVoice();
             // Effects play on every peer, but only the host despawns.
             if (IsHost) enemy.EnemyParent.Despawn();
@@ -812,7 +812,7 @@ namespace Rrambaduli
             if (chatterTimer > 0f) return;
             // Idle chatter comes every 9–18 s and only when a player is within 20.
             chatterTimer = Random.Range(9f, 18f);
-            if (SemiFunc.PlayerGetNearestPlayerAvatarWithinRange(20f, base.transform.position))
+            if (SemiFunc.PlayerGetNearestPlayerAvatarWithinRange(20f, transform.position))
                 Say(Voice.Idle, false);
         }
 
