@@ -262,18 +262,18 @@ namespace Rrambaduli
             proxyRenderer.sharedMaterial = baseMaterial;
             proxyRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
-            var visuals2 = visuals.gameObject.AddComponent<RrVisuals>();
-            visuals2.followTarget = rigidbody;
-            visuals2.enemy = enemy;
-            visuals2.ai = ai;
-            visuals2.flashProxy = proxyRenderer;
-            visuals2.footstepSound = MakeSound(new[] { "rr_step1", "rr_step2", "rr_step3" }, 0.6f, 0.08f);
-            visuals2.neckSound = MakeSound("rr_neck_stretch", 0.9f, 0.08f);
-            visuals2.snapSound = MakeSound("rr_bite", 0.9f, 0.08f);
-            visuals2.chargeSound = MakeSound("rr_laser_charge", 0.9f, 0.02f);
+            var rrVisuals = visuals.gameObject.AddComponent<RrVisuals>();
+            rrVisuals.followTarget = rigidbody;
+            rrVisuals.enemy = enemy;
+            rrVisuals.ai = ai;
+            rrVisuals.flashProxy = proxyRenderer;
+            rrVisuals.footstepSound = MakeSound(new[] { "rr_step1", "rr_step2", "rr_step3" }, 0.6f, 0.08f);
+            rrVisuals.neckSound = MakeSound("rr_neck_stretch", 0.9f, 0.08f);
+            rrVisuals.snapSound = MakeSound("rr_bite", 0.9f, 0.08f);
+            rrVisuals.chargeSound = MakeSound("rr_laser_charge", 0.9f, 0.02f);
             // This stays null when the clip is not in the bundle.
-            visuals2.laserLoopClip = Clips.TryGetValue("rr_laser_fire", out var laserClip) ? laserClip : null;
-            ai.visuals = visuals2;
+            rrVisuals.laserLoopClip = Clips.TryGetValue("rr_laser_fire", out var laserClip) ? laserClip : null;
+            ai.visuals = rrVisuals;
 
             ConvertMaterials(visual, baseMaterial);
 
