@@ -439,12 +439,12 @@ namespace Rrambaduli
                 foreach (PlayerAvatar p in SemiFunc.PlayerGetList())
                 {
                     if (!Valid(p)) continue;
-                    Vector3 hit = p.transform.position + Vector3.up * 0.1f;
-                    Vector3 vis = p.PlayerVisionTarget.VisionTransform.position + Vector3.up * 0.1f;
+                    Vector3 hip = p.transform.position + Vector3.up * 0.1f;
+                    Vector3 chest = p.PlayerVisionTarget.VisionTransform.position + Vector3.up * 0.1f;
                     // Passing jaw as both ends makes the first segment a point. This measures the
                     // jaw's distance to the player's body line, from 0.1 above the feet to 0.1
                     // above the vision point.
-                    if (SegmentDistance(jaw, jaw, hit, vis) <= BiteHitRadius)
+                    if (SegmentDistance(jaw, jaw, hip, chest) <= BiteHitRadius)
                     {
                         actionDone = true;
                         Hurt(p, RrPlugin.BiteDamage.Value);
