@@ -204,7 +204,7 @@ namespace Rrambaduli
             // Stair assist runs only in the states that walk.
             if (currentState == State.Roam || currentState == State.Investigate ||
                 currentState == State.Chase || currentState == State.Leave)
-                StairAssist.FixedTick(enemy, 1.1f, 0.42f);
+                StairAssist.FixedTick(enemy, RrFactory.HalfHeight, 0.42f);
         }
 
         private void StateSpawn()

@@ -212,9 +212,8 @@ namespace Rrambaduli
             collider.localScale = Vector3.one;
             var capsule = collider.GetComponent<CapsuleCollider>();
             capsule.radius = 0.42f;
-            // 2.2 is 2 × HalfHeight, so with a zero centre the capsule runs from the floor to 2.2
-            // m.
-            capsule.height = 2.2f;
+            // With a zero centre, the capsule runs from the floor to 2 × HalfHeight.
+            capsule.height = 2f * HalfHeight;
             capsule.center = Vector3.zero;
 
             var grounded = rigidbody.Find("Grounded").GetComponent<BoxCollider>();

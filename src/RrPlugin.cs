@@ -82,7 +82,7 @@ namespace Rrambaduli
             }
 
             new Harmony(Guid).PatchAll(typeof(RrPlugin).Assembly);
-            Log.LogInfo("Rrambaduli 1.1.0 loaded. Kafshata e parë është e imja!");
+            Log.LogInfo($"Rrambaduli {Version} loaded. Kafshata e parë është e imja!");
         }
 
         private static void ResetToDefault<T>(ConfigEntry<T> entry)
