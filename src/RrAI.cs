@@ -252,14 +252,14 @@ namespace Rrambaduli
                 enemy.NavMeshAgent.ResetPath();
                 enemy.NavMeshAgent.Warp(enemy.Rigidbody.transform.position);
 
-                LevelPoint lv = SemiFunc.LevelPointGet(transform.position, 5f, 15f)
+                LevelPoint levelPoint = SemiFunc.LevelPointGet(transform.position, 5f, 15f)
                                 ?? SemiFunc.LevelPointGet(transform.position, 0f, 999f);
                 // If no level point or navmesh sample is found, the destination stays here and
                 // Roam ends on the next frame, since the distance is under 1.
                 agentDestination = transform.position;
                 // Samples the navmesh within 5 m of a point up to 3 m from the level point. It
                 // also requires Default-layer ground within 5 m below.
-                if (lv && NavMesh.SamplePosition(lv.transform.position + Random.insideUnitSphere * 3f,
+                if (levelPoint && NavMesh.SamplePosition(levelPoint.transform.position + Random.insideUnitSphere * 3f,
                         out NavMeshHit hit, 5f, NavMesh.AllAreas) &&
                     Physics.Raycast(hit.position, Vector3.down, 5f, LayerMask.GetMask("Default")))
                     agentDestination = hit.position;
@@ -551,11 +551,11 @@ namespace Rrambaduli
             if (stateImpulse)
             {
                 stateImpulse = false;
-                LevelPoint lv = SemiFunc.LevelPointGetPlayerDistance(transform.position, 30f, 60f, false)
+                LevelPoint levelPoint = SemiFunc.LevelPointGetPlayerDistance(transform.position, 30f, 60f, false)
                                 ?? SemiFunc.LevelPointGetFurthestFromPlayer(transform.position, 5f);
                 // Without a level point, the spawned timer is set to 0.
-                if (lv)
-                    agentDestination = lv.transform.position;
+                if (levelPoint)
+                    agentDestination = levelPoint.transform.position;
                 else
                     enemy.EnemyParent.SpawnedTimerSet(0f);
                 stateTimer = 12f;
